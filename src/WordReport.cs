@@ -377,7 +377,7 @@ namespace ReportEngineLibrary
                     // Cloning each child and inserting it before the control, then removing the
                     // control, keeps the content in place with the wrapper gone; cell, block and
                     // run controls are handled the same way, in that order.
-                    parent.InsertBefore(element.Clone(), sdtCell);
+                    parent.InsertBefore(element.CloneNode(true), sdtCell);
                 }
                 sdtCell.Remove();
             }
@@ -390,7 +390,7 @@ namespace ReportEngineLibrary
                 var list = block.ChildElements;
                 foreach (OpenXmlElement element in list)
                 {
-                    parent.InsertBefore(element.Clone(), sdtBlock);
+                    parent.InsertBefore(element.CloneNode(true), sdtBlock);
                 }
                 sdtBlock.Remove();
             }
@@ -403,7 +403,7 @@ namespace ReportEngineLibrary
                 var list = run.ChildElements;
                 foreach (OpenXmlElement element in list)
                 {
-                    parent.InsertBefore(element.Clone(), sdtRun);
+                    parent.InsertBefore(element.CloneNode(true), sdtRun);
                 }
                 sdtRun.Remove();
             }

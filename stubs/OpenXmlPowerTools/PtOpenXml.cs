@@ -1,0 +1,54 @@
+// A replacement for OpenXmlPowerTools, which is not to be had here: the names, the exception and the
+// part reader that WordReport uses.
+using System;
+using System.IO;
+using System.Xml.Linq;
+using DocumentFormat.OpenXml.Packaging;
+
+namespace OpenXmlPowerTools
+{
+    public class OpenXmlPowerToolsException : Exception
+    {
+        public OpenXmlPowerToolsException(string message) : base(message) { }
+    }
+
+    public static class PtOpenXmlExtensions
+    {
+        public static XDocument GetXDocument(this OpenXmlPart part)
+        {
+            using (Stream stream = part.GetStream())
+                return XDocument.Load(stream);
+        }
+    }
+
+    public static class DC
+    {
+        public static readonly XNamespace dc = "http://purl.org/dc/elements/1.1/";
+        public static readonly XName title = dc + "title";
+    }
+
+    public static class Xhtml
+    {
+        public static readonly XNamespace xhtml = "http://www.w3.org/1999/xhtml";
+        public static readonly XName html = xhtml + "html";
+        public static readonly XName head = xhtml + "head";
+        public static readonly XName meta = xhtml + "meta";
+        public static readonly XName title = xhtml + "title";
+        public static readonly XName style = xhtml + "style";
+        public static readonly XName body = xhtml + "body";
+        public static readonly XName p = xhtml + "p";
+        public static readonly XName table = xhtml + "table";
+        public static readonly XName tr = xhtml + "tr";
+        public static readonly XName td = xhtml + "td";
+        public static readonly XName img = xhtml + "img";
+    }
+
+    public static class NoNamespace
+    {
+        public static readonly XName src = "src";
+        public static readonly XName alt = "alt";
+        public static readonly XName style = "style";
+        public static readonly XName charset = "charset";
+        public static readonly XName _class = "class";
+    }
+}
