@@ -36,12 +36,17 @@ namespace ReportEngineLibrary.Tests
             report.Open(path);
             report.FeedText("Title", title);
             report.FeedImage("Logo", File.ReadAllBytes(Data("logo.png")));
-            report.PrepareFeedRow("Items");
-            report.FeedRow("Items", "Pen;2;1.50", ';');
-            report.FeedRow("Items", "Ink;1;4.00", ';');
-            report.EndFeedRow("Items");
+            FeedRows(report, "Pen;2;1.50", "Ink;1;4.00");
             report.Save();
             return path;
+        }
+
+        static void FeedRows(IWordReport report, params string[] rows)
+        {
+            report.PrepareFeedRow("Items");
+            foreach (string row in rows)
+                report.FeedRow("Items", row, ';');
+            report.EndFeedRow("Items");
         }
 
         static T Read<T>(string path, Func<Body, T> read)
@@ -93,10 +98,7 @@ namespace ReportEngineLibrary.Tests
             string path = Template("report.docx");
             IWordReport report = new WordReport();
             report.Open(path);
-            report.PrepareFeedRow("Items");
-            report.FeedRow("Items", "Pen;2;1.50", ';');
-            report.FeedRow("Items", "Ink;1;4.00", ';');
-            report.EndFeedRow("Items");
+            FeedRows(report, "Pen;2;1.50", "Ink;1;4.00");
             report.Save();
             Assert.Equal(new[] { "Item|Qty|Price", "Pen|2|1.50", "Ink|1|4.00" },
                 Read(path, body => body.Descendants<TableRow>().Select(r => string.Join("|", r.Descendants<Text>().Select(t => t.Text))).ToArray()));
@@ -118,10 +120,7 @@ namespace ReportEngineLibrary.Tests
             string partly = Template("partly.docx");
             IWordReport report = new WordReport();
             report.Open(partly);
-            report.PrepareFeedRow("Items");
-            report.FeedRow("Items", "Pen;2;1.50", ';');
-            report.FeedRow("Items", "Ink", ';');
-            report.EndFeedRow("Items");
+            FeedRows(report, "Pen;2;1.50", "Ink");
             report.Save();
             Assert.Equal(new[] { "Items", "Item", "Qty", "Price", "Pen", "2", "1.50", "End of report" }, Texts(partly));
 
