@@ -101,10 +101,16 @@ namespace ReportEngineLibrary
                 // Content controls are unwrapped before the cleanup pass, so RemoveUnfilled sees
                 // plain rows and paragraphs; disposing the editable package then writes the
                 // changes and frees the field for a later Open.
-                RemoveTaggedSdtElement();
-                RemoveUnfilled();
-                _templateDocument.Dispose();
-                _templateDocument = null;
+                try
+                {
+                    RemoveTaggedSdtElement();
+                    RemoveUnfilled();
+                }
+                finally
+                {
+                    _templateDocument.Dispose();
+                    _templateDocument = null;
+                }
             }
         }
 
@@ -163,8 +169,10 @@ namespace ReportEngineLibrary
                 // Restore the image to .jpeg format
                 using (MemoryStream memStreamRestored = new MemoryStream())
                 {
-                    Bitmap image = new Bitmap(memStream);
-                    image.Save(memStreamRestored, ImageFormat.Jpeg);
+                    using (Bitmap image = new Bitmap(memStream))
+                    {
+                        image.Save(memStreamRestored, ImageFormat.Jpeg);
+                    }
 
                     // Saving leaves the stream positioned at its end; rewinding is needed or
                     // FeedData would read nothing.
@@ -356,7 +364,7 @@ namespace ReportEngineLibrary
 
             // sdt = structured document tag
             return mainDocPart.Document.Body.Descendants<SdtElement>().
-                Where(r => r.SdtProperties.GetFirstChild<Tag>().Val == tag).SingleOrDefault();
+                Where(r => r.SdtProperties.GetFirstChild<Tag>()?.Val == tag).SingleOrDefault();
         }
 
 
@@ -365,8 +373,9 @@ namespace ReportEngineLibrary
             MainDocumentPart mainDocPart = _templateDocument.MainDocumentPart;
 
             // Lists are taken up front because the loops insert and remove elements, which would
-            // disturb a live Descendants enumeration.
-            List<SdtCell> sdtCellAry = mainDocPart.Document.Descendants<SdtCell>().ToList();
+            // disturb a live Descendants enumeration; they are reversed so a control nested in
+            // another is unwrapped before the outer one's content is copied.
+            List<SdtCell> sdtCellAry = mainDocPart.Document.Descendants<SdtCell>().Reverse().ToList();
             foreach (SdtCell sdtCell in sdtCellAry)
             {
                 OpenXmlElement cell = sdtCell.GetFirstChild<SdtContentCell>();
@@ -382,7 +391,7 @@ namespace ReportEngineLibrary
                 sdtCell.Remove();
             }
 
-            List< SdtBlock > sdtBlockAry = mainDocPart.Document.Descendants<SdtBlock>().ToList();
+            List< SdtBlock > sdtBlockAry = mainDocPart.Document.Descendants<SdtBlock>().Reverse().ToList();
             foreach (SdtBlock sdtBlock in sdtBlockAry)
             {
                 OpenXmlElement block = sdtBlock.GetFirstChild<SdtContentBlock>();
@@ -395,7 +404,7 @@ namespace ReportEngineLibrary
                 sdtBlock.Remove();
             }
 
-            List<SdtRun> sdtRunAry = mainDocPart.Document.Descendants<SdtRun>().ToList();
+            List<SdtRun> sdtRunAry = mainDocPart.Document.Descendants<SdtRun>().Reverse().ToList();
             foreach (SdtRun sdtRun in sdtRunAry)
             {
                 OpenXmlElement run = sdtRun.GetFirstChild<SdtContentRun>();
@@ -422,19 +431,20 @@ namespace ReportEngineLibrary
                 List<TableRow> rowAry = table.Descendants<TableRow>().ToList();
                 foreach (TableRow row in rowAry)
                 {
-                    List<TableCell> cellAry = row.Descendants<TableCell>().ToList();
+                    List<TableCell> cellAry = row.Elements<TableCell>().ToList();
                     foreach (TableCell cell in cellAry)
                     {
                         List<Text> textAry = cell.Descendants<Text>().ToList();
                         if (textAry.Count > 0)
                         {
                             Text t = textAry[0];
-                            // Only the first text element of each cell is checked; one marked cell
+                            // Only the first text element of each of the row's own cells is checked
+                            // (rows of nested tables are checked on their own); one marked cell
                             // removes the whole row, and the break stops the same row from being
                             // removed twice.
                             if (t.Text == _NoneTag)
                             {
-                                table.RemoveChild(row);  // remove whole row
+                                row.Remove();  // remove whole row
                                 break;
                             }
                         }

@@ -55,17 +55,26 @@ namespace ReportEngineLibrary.Tests
                 return read(doc.MainDocumentPart.Document.Body);
         }
 
+        static void Edit(string path, Action<Body> edit)
+        {
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(path, true))
+                edit(doc.MainDocumentPart.Document.Body);
+        }
+
+        static TableCell Cell(string text) => new TableCell(new Paragraph(new Run(new Text(text))));
+
         static string[] Texts(string path) => Read(path, body => body.Descendants<Text>().Select(t => t.Text).ToArray());
 
         [Fact]
         public void FeedTextFillsTheTaggedControl()
         {
             string path = Template("report.docx");
+            Edit(path, body => body.PrependChild(new SdtBlock(new SdtProperties(), new SdtContentBlock(new Paragraph(new Run(new Text("Contents")))))));
             IWordReport report = new WordReport();
             report.Open(path);
             report.FeedText("Title", "Monthly");
             report.Save();
-            Assert.Equal("Monthly", Texts(path)[0]);
+            Assert.Equal(new[] { "Contents", "Monthly" }, Texts(path).Take(2));
         }
 
         [Fact]
@@ -129,6 +138,13 @@ namespace ReportEngineLibrary.Tests
             report.Save();
             Assert.Equal(new[] { "Items", "End of report" }, Texts(unfed));
             Assert.False(Read(unfed, body => body.Elements<Table>().Any()));
+
+            string nested = Template("nested.docx");
+            Edit(nested, body => body.PrependChild(new Table(new TableRow(Cell("Name")), new TableRow(Cell("A"),
+                new TableCell(new Table(new TableRow(Cell("X")), new TableRow(Cell("Y")), new TableRow(Cell("N/A"))), new Paragraph())))));
+            report.Open(nested);
+            report.Save();
+            Assert.Equal(new[] { "Name", "A", "X", "Y", "Items", "End of report" }, Texts(nested));
         }
 
         [Fact]
