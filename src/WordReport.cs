@@ -209,10 +209,10 @@ namespace ReportEngineLibrary
             for (int index = 0; index < colCount; index++)
             {
                 // get each column in the table
-                TableCell lastColumn = newTableRow.Descendants<TableCell>().ElementAt(index);
+                TableCell column = newTableRow.Descendants<TableCell>().ElementAt(index);
                 // Only the first text of the first run of the first paragraph in each cell is
                 // replaced.
-                Paragraph paragraph = lastColumn.Elements<Paragraph>().First();
+                Paragraph paragraph = column.Elements<Paragraph>().First();
                 Run run = paragraph.Elements<Run>().First();
                 Text text = run.Elements<Text>().First();
 
@@ -236,11 +236,11 @@ namespace ReportEngineLibrary
         /// </summary>
         /// <param name="file">Word file path</param>
         /// <param name="outputDirectory">Output HTML path directory</param>
-        public void ConvertToHtml(string @file, string outputDirectory)
+        public void ConvertToHtml(string file, string outputDirectory)
         {
             var wmlDocument = new FileInfo(file);
 
-            using (var document = WordprocessingDocument.Open(@file, true))
+            using (var document = WordprocessingDocument.Open(file, true))
             {
                 var imageCounter = 0;
 
