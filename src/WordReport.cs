@@ -305,7 +305,6 @@ namespace ReportEngineLibrary
                         {
                             // Convert tiff to gif.
                             extension = "gif";
-                            // TIFF images are written as GIF files with a .gif name.
                             imageFormat = ImageFormat.Gif;
                         }
                         else if (extension == "x-wmf")
@@ -380,8 +379,7 @@ namespace ReportEngineLibrary
             {
                 OpenXmlElement cell = sdtCell.GetFirstChild<SdtContentCell>();
                 OpenXmlElement parent = sdtCell.Parent;
-                var list = cell.ChildElements;
-                foreach (OpenXmlElement element in list)
+                foreach (OpenXmlElement element in cell.ChildElements)
                 {
                     // Cloning each child and inserting it before the control, then removing the
                     // control, keeps the content in place with the wrapper gone; cell, block and
@@ -396,8 +394,7 @@ namespace ReportEngineLibrary
             {
                 OpenXmlElement block = sdtBlock.GetFirstChild<SdtContentBlock>();
                 OpenXmlElement parent = sdtBlock.Parent;
-                var list = block.ChildElements;
-                foreach (OpenXmlElement element in list)
+                foreach (OpenXmlElement element in block.ChildElements)
                 {
                     parent.InsertBefore(element.CloneNode(true), sdtBlock);
                 }
@@ -409,8 +406,7 @@ namespace ReportEngineLibrary
             {
                 OpenXmlElement run = sdtRun.GetFirstChild<SdtContentRun>();
                 OpenXmlElement parent = sdtRun.Parent;
-                var list = run.ChildElements;
-                foreach (OpenXmlElement element in list)
+                foreach (OpenXmlElement element in run.ChildElements)
                 {
                     parent.InsertBefore(element.CloneNode(true), sdtRun);
                 }
